@@ -81,7 +81,7 @@ public class DotNetUtilities : Command
 		using (StreamReader str = new StreamReader (path)) {
 			string code = str.ReadToEnd ();
 			try {
-				return BuildCSAssembly (ref code, ref path);
+				return BuildAssembly (ref code, ref path);
 			}
 			
 			catch (Exception ex) {
@@ -92,7 +92,7 @@ public class DotNetUtilities : Command
 	}
 	
 	/////////////////////////////////////////////////////////////////
-	private Assembly BuildCSAssembly (ref string code, ref string path)
+	private Assembly BuildAssembly (ref string code, ref string path)
 	{
 		Modelworks.IXHost host = 
 			(Modelworks.IXHost)AppDomain.CurrentDomain.GetData ("Modelworks.IXHost");
